@@ -11,6 +11,25 @@ namespace DalviTo.Core;
 
 // ── Request / response contracts ────────────────────────────────
 
+/// <summary>The session the service created for one run.</summary>
+public sealed record SessionResponse
+{
+    public required string SessionId { get; init; }
+}
+
+/// <summary>
+/// The account's membership as the entitlements call reports it; ManageUrl is null unless the
+/// service gave an absolute https link.
+/// </summary>
+public sealed record Membership(
+    bool Active,
+    int? RunsLeft,
+    DateTimeOffset? PeriodEnd,
+    bool? Renews,
+    string? Plan,
+    bool? PaymentProblem,
+    Uri? ManageUrl);
+
 public sealed record UploadResponse
 {
     /// <summary>The session id.</summary>

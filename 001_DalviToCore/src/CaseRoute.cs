@@ -268,6 +268,9 @@ public abstract partial record CaseRoute
         return null;
     }
 
+    /// <summary>True when <paramref name="path"/> is audio, video or a photo.</summary>
+    public static bool IsMedia(string path) => MediaKindOf(path) is not null;
+
     /// <summary>
     /// Lists of three or more get a serial comma, as in "2 videos, 1 audio recording, and 4
     /// photos".

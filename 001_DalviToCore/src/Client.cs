@@ -57,6 +57,11 @@ public sealed class EncryptedTemporaryFiles : IDisposable {
  public string Create() { if (_lock is null) throw ClientErrors.Raise(ClientError.Storage); if (_key is null) { var key = RandomNumberGenerator.GetBytes(32); _store.Write(key, "temporary-aes-key"); _key = key; } var path = Path.Combine(_root, Guid.NewGuid().ToString("N")); try { using var _ = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
   } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { throw ClientErrors.Raise(ClientError.Storage, error); } return path; }
  /// <summary>
+ /// Encrypts the data under the key Create made and appends it to that vault file, in frames of at
+ /// most MaxChunk plaintext bytes, each in the layout SaveAsync reads, with a fresh random nonce.
+ /// </summary>
+ public void Append(ReadOnlySpan<byte> data, string file) { if (!Owns(file) || _key is null) throw ClientErrors.Raise(ClientError.Storage); try { using var output = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.None); using var aes = new AesGcm(_key, TagSize); while (!data.IsEmpty) { var piece = data[..Math.Min(data.Length, MaxChunk)]; var frame = new byte[4 + NonceSize + piece.Length + TagSize]; BinaryPrimitives.WriteUInt32BigEndian(frame, (uint)(frame.Length - 4)); RandomNumberGenerator.Fill(frame.AsSpan(4, NonceSize)); aes.Encrypt(frame.AsSpan(4, NonceSize), piece, frame.AsSpan(4 + NonceSize, piece.Length), frame.AsSpan(4 + NonceSize + piece.Length, TagSize)); output.Write(frame); data = data[piece.Length..]; } } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { throw ClientErrors.Raise(ClientError.Storage, error); } }
+ /// <summary>
  /// True only when the parent directory equals the root, ignoring case. For example, root\abc
  /// matches but root\sub\abc does not.
  /// </summary>

@@ -8,35 +8,60 @@ using System;
 
 namespace DalviTo.Core;
 
-public enum ClientError
-{
+/// <summary>
+/// Enumerates the error kinds the client can report, from sign-in and secret-storage failures to
+/// file limits and required updates. Each value is set explicitly, from zero to 29, so a kind
+/// keeps its number even if members are reordered.
+/// </summary>
+public enum ClientError {
     /// <summary>Not signed in.</summary>
-    SignInRequired,
-    /// <summary>Update the app before starting another review.</summary>
-    UpdateRequired,
-    Authentication,
-    Keychain,
-    InvalidResponse,
+    SignInRequired = 0,
+    Authentication = 1,
+    Keychain = 2,
+    InvalidResponse = 3,
+    Integrity = 4,
+    Expired = 5,
     /// <summary>
     /// Stub and Pending both report that playbook processing is awaiting activation, but only
     /// Stub's text also says the account is connected.
     /// </summary>
-    Integrity, Expired, Stub, Pending, MissingRoute, Membership, NoRunsLeft, Forbidden, InvalidRequest,
-    Unavailable, Canceled, Failed, MissingSeal, Storage, TooLarge,
+    Stub = 6,
+    Pending = 7,
+    MissingRoute = 8,
+    Membership = 9,
+    NoRunsLeft = 10,
+    Forbidden = 11,
+    InvalidRequest = 12,
+    Unavailable = 13,
+    Canceled = 14,
+    Failed = 15,
+    MissingSeal = 16,
+    Storage = 17,
+    TooLarge = 18,
     /// <summary>
     /// These file errors, along with FilesTooLarge and EvidenceDatabaseInvalid, come from Failure's
     /// code mapping, and their descriptions all end by telling the reviewer the run was not
     /// counted.
     /// </summary>
-    TooManyPages, NeedsOcr, UnsupportedFile, FilesTooLarge, NothingReadable,
-    EvidenceDatabaseInvalid,
+    TooManyPages = 19,
+    NeedsOcr = 20,
+    UnsupportedFile = 21,
+    FilesTooLarge = 22,
+    NothingReadable = 23,
+    EvidenceDatabaseInvalid = 24,
     /// <summary>
     /// Signed out locally, but token revocation is pending a successful
     /// connection to the service.
     /// </summary>
-    RevocationPending,
+    RevocationPending = 25,
     /// <summary>The service has not yet configured playbook processing.</summary>
-    PlaybookNotConfigured,
+    PlaybookNotConfigured = 26,
+    /// <summary>Update the app before starting another review.</summary>
+    UpdateRequired = 27,
+    /// <summary>A route the client calls as live is unknown to the service.</summary>
+    RoutesChanged = 28,
+    /// <summary>The browser could not be opened for sign-in, or no callback came back in time.</summary>
+    OpenBrowser = 29
 }
 
 public sealed class ClientException : Exception
@@ -108,6 +133,8 @@ public static class ClientErrors
         ClientError.EvidenceDatabaseInvalid => "A zip in a review must be the evidence database this app built. Build it on the Evidence page, then add the zip to the review. This run was not counted.",
         ClientError.RevocationPending => "Signed out locally. Token revocation is pending a successful connection.",
         ClientError.PlaybookNotConfigured => "The service has not yet configured playbook processing.",
+        ClientError.RoutesChanged => "The service has changed its routes. Update DalviTo, then try again.",
+        ClientError.OpenBrowser => "The browser sign-in could not be opened or did not finish in time.",
         _ => "The service is temporarily unavailable.",
     };
 

@@ -8,27 +8,6 @@
 namespace DalviTo.Core;
 
 /// <summary>
-/// What one step of a run did.
-/// </summary>
-public enum ProcessEventKind
-{
-    /// <summary>No run has been reported.</summary>
-    Idle,
-    /// <summary>The step is in progress.</summary>
-    Started,
-    /// <summary>The step completed.</summary>
-    Completed,
-    /// <summary>The step completed for some of the documents only.</summary>
-    CompletedPartial,
-    /// <summary>No document was wanted of this step at all, so the step did nothing.</summary>
-    Skipped,
-    /// <summary>The step failed and the run stops.</summary>
-    Failed,
-    /// <summary>The step failed and a fallback took over, so the run continues.</summary>
-    FailedBackup,
-}
-
-/// <summary>
 /// One step of the run, one of the small packets that cross from the pipeline to the window. The
 /// window holds only the latest one at a time.
 /// </summary>
