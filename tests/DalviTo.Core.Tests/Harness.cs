@@ -66,11 +66,19 @@ public sealed class Harness : IDisposable
     }
 }
 
-/// <summary>Passes requests on, or fails them as a lost connection does while Offline.</summary>
+/// <summary>
+/// Passes requests on, or fails them as a lost connection does while Offline; Alter, when set,
+/// changes each reply body on its way back.
+/// </summary>
 public sealed class SwitchTransport(IHttpTransport inner) : IHttpTransport
 {
     public bool Offline { get; set; }
+    public Func<byte[], byte[]>? Alter { get; set; }
 
-    public Task<HttpReply> SendAsync(HttpRequestMessage request, TimeSpan timeout, CancellationToken cancellation) =>
-        Offline ? throw new HttpRequestException("offline") : inner.SendAsync(request, timeout, cancellation);
+    public async Task<HttpReply> SendAsync(HttpRequestMessage request, TimeSpan timeout, CancellationToken cancellation)
+    {
+        if (Offline) throw new HttpRequestException("offline");
+        var reply = await inner.SendAsync(request, timeout, cancellation);
+        return Alter is null ? reply : reply with { Body = Alter(reply.Body) };
+    }
 }
