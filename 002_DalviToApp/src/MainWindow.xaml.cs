@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         SelectPlaybookReviewCommand =
             new RelayCommand(() => model.ReviewType = PlaybookReviewType.Playbook, () => model.FilesEditable);
         SelectInitialReviewCommand =
-            new RelayCommand(() => model.ReviewType = PlaybookReviewType.Initial, () => model.FilesEditable);
+            new RelayCommand(() => model.ReviewType = PlaybookReviewType.InitialReview, () => model.FilesEditable);
         OpenAccountCommand = new RelayCommand(() => model.ShowsAccount = true);
         CloseAccountCommand = new RelayCommand(() => model.ShowsAccount = false);
 
