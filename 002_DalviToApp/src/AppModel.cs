@@ -104,13 +104,7 @@ public sealed class AppModel : INotifyPropertyChanged
 
     public async Task ShutdownAsync()
     {
-        _runCancellation?.Cancel();
-        _auth.CancelSignIn();
-        foreach (var task in new[] { _running, _signIn })
-        {
-            try { if (task is not null) await task; }
-            catch (Exception) { }
-        }
+        await StopAsync(forgetConnection: false);
         try { _vault.Cleanup(); }
         catch (Exception) { }
         _settings.Save();
