@@ -65,7 +65,7 @@ public sealed record RunTimings
     /// Scales by decimal steps of 1000, not 1024; 1,500,000 bytes divides twice to 1.5 with index
     /// 1, giving "1.5 MB".
     /// </summary>
-    private static string Size(long bytes)
+    public static string Size(long bytes)
     {
         // Small and negative counts return here, because otherwise index would stay -1 and
         // unit[index] would throw.

@@ -297,7 +297,7 @@ public sealed class AppModel : INotifyPropertyChanged
 
     public string FileSummary => Files.Count == 0
         ? "No files"
-        : $"{Files.Count} file{(Files.Count == 1 ? "" : "s")}, {Size(Files.Sum(file => file.Size))}";
+        : $"{Files.Count} file{(Files.Count == 1 ? "" : "s")}, {RunTimings.Size(Files.Sum(file => file.Size))}";
 
     /// <summary>
     /// A folder adds the files under it; a path that does not exist is refused with a notice, and
@@ -770,18 +770,4 @@ public sealed class AppModel : INotifyPropertyChanged
         if (ActivityFeed.Count > FeedLength) ActivityFeed.RemoveAt(FeedLength);
         Changed();
     });
-
-    /// <summary>Decimal units, as RunTimings writes them: "2.5 MB".</summary>
-    static string Size(long bytes)
-    {
-        string[] units = ["bytes", "KB", "MB", "GB", "TB"];
-        double size = bytes;
-        var index = 0;
-        while (size >= 1000 && index < units.Length - 1)
-        {
-            size /= 1000;
-            index++;
-        }
-        return size.ToString(index == 0 || size >= 100 ? "0" : "0.#", CultureInfo.InvariantCulture) + " " + units[index];
-    }
 }
