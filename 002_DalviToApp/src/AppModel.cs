@@ -34,6 +34,7 @@ public sealed class AppModel : INotifyPropertyChanged
     readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
     Connection _connection = Connection.SignedOut;
+    bool _tokensSaved;
     Membership? _membership;
     AppSection _section;
     string _matterName = "";
@@ -69,8 +70,15 @@ public sealed class AppModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    /// <summary>Every bound value may follow from any change, so all of them are raised.</summary>
-    void Changed(string name = "") => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    /// <summary>
+    /// Every bound value may follow from any change, so all of them are raised; whether tokens are
+    /// saved is read from the store once for such a change, not once for each value that asks.
+    /// </summary>
+    void Changed(string name = "")
+    {
+        if (name.Length == 0) _tokensSaved = _auth.HasSavedTokens;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
 
     /// <summary>The values that move with the clock alone: the elapsed time of a run.</summary>
     public void RaiseDerived() => Changed(nameof(Telemetry));
@@ -201,7 +209,7 @@ public sealed class AppModel : INotifyPropertyChanged
     }
 
     public bool CanCheckConnection => SignedIn && !Busy;
-    public bool SignedIn => _connection != Connection.SignedOut && _auth.HasSavedTokens;
+    public bool SignedIn => _connection != Connection.SignedOut && _tokensSaved;
 
     public string ConnectionLabel => _connection switch
     {
@@ -534,11 +542,7 @@ public sealed class AppModel : INotifyPropertyChanged
     void StartRun(bool isBuild, IReadOnlyList<string> paths, string target)
     {
         _runIsBuild = isBuild;
-        _runTarget = target;
-        _runSession = null;
-        _result = null;
-        _failure = null;
-        _event = ProcessEvent.Idle;
+        ClearRun(target);
         _runShowing = true;
         _runCancellation = new CancellationTokenSource();
         AddActivity(isBuild ? $"Database build of {paths.Count} files started." : $"{ReviewTypeLabel} of {paths.Count} files started.");
@@ -674,13 +678,19 @@ public sealed class AppModel : INotifyPropertyChanged
     {
         Files.Clear();
         _runShowing = false;
-        _result = null;
-        _failure = null;
-        _runSession = null;
-        _runTarget = null;
-        _event = ProcessEvent.Idle;
+        ClearRun(target: null);
         if (!DestinationLocked) _destination = null;
         Section = section;
+    }
+
+    /// <summary>Forgets the latest run's outcome, session and events; the next one saves to target.</summary>
+    void ClearRun(string? target)
+    {
+        _runTarget = target;
+        _runSession = null;
+        _result = null;
+        _failure = null;
+        _event = ProcessEvent.Idle;
     }
 
     public bool CanStartNew => ShowCompleted;
