@@ -158,7 +158,7 @@ public sealed partial class ServiceStub
             Method = "PUT",
             Headers = multipart ? null : new Dictionary<string, string> { ["x-amz-checksum-sha256"] = Checksum(upload.Sha256) },
             PartSize = multipart ? PartSize : (long?)null,
-            PartCount = multipart ? (int)((bytes + PartSize - 1) / PartSize) : (int?)null,
+            PartCount = multipart ? PartCount(bytes) : (int?)null,
             ExpiresAt = _clock() + GrantLifetime
         });
     }
@@ -166,9 +166,8 @@ public sealed partial class ServiceStub
     HttpResponseMessage Parts(JsonElement json)
     {
         var upload = _uploads[json.GetProperty("upload_id").GetString()!];
-        var count = (int)((upload.ByteCount + PartSize - 1) / PartSize);
         var numbers = json.GetProperty("parts").EnumerateArray().Select(part => part.GetInt32()).ToList();
-        if (numbers.Any(number => number < 1 || number > count)) return Fault(HttpStatusCode.BadRequest, "INVALID_REQUEST");
+        if (numbers.Any(number => number < 1 || number > PartCount(upload.ByteCount))) return Fault(HttpStatusCode.BadRequest, "INVALID_REQUEST");
         return Reply(HttpStatusCode.OK, new
         {
             UploadId = upload.Id,
@@ -350,6 +349,8 @@ public sealed partial class ServiceStub
         upload.Stored = body;
         return new HttpResponseMessage(HttpStatusCode.OK);
     }
+
+    int PartCount(long bytes) => (int)((bytes + PartSize - 1) / PartSize);
 
     static string Checksum(string hex) => Convert.ToBase64String(Convert.FromHexString(hex));
 
