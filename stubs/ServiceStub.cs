@@ -17,7 +17,7 @@ namespace DalviTo.Stubs;
 public sealed partial class ServiceStub : HttpMessageHandler
 {
     /// <summary>The S3 host the upload and result grants point at.</summary>
-    public const string StorageHost = "dalvito-transfers.s3." + "us-west-2" + ".amazonaws.com";
+    public static readonly string StorageHost = "dalvito-transfers.s3." + BackendConfiguration.Region + ".amazonaws.com";
     public static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
     readonly object _gate = new();

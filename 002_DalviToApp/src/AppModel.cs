@@ -269,7 +269,6 @@ public sealed class AppModel : INotifyPropertyChanged
         set
         {
             _showsAccount = value;
-            Changed(nameof(ShowsAccount));
             Changed();
         }
     }
@@ -361,7 +360,7 @@ public sealed class AppModel : INotifyPropertyChanged
 
     public string Title => string.IsNullOrWhiteSpace(MatterName) ? "DalviTo" : $"{MatterName.Trim()} — DalviTo";
     public string ToolbarTitle => string.IsNullOrWhiteSpace(MatterName) ? "Untitled matter" : MatterName.Trim();
-    public string Version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "";
+    public string Version { get; } = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "";
 
     public PlaybookReviewType ReviewType
     {
@@ -555,7 +554,7 @@ public sealed class AppModel : INotifyPropertyChanged
         try
         {
             _result = await _pipeline.RunAsync(paths, target,
-                isBuild ? BackendConfiguration.DatabasePurpose : "playbook",
+                isBuild ? BackendConfiguration.DatabasePurpose : BackendConfiguration.PlaybookPurpose,
                 isBuild ? PlaybookReviewType.Playbook : ReviewType, Server,
                 update => _dispatcher.InvokeAsync(() =>
                 {
@@ -603,7 +602,7 @@ public sealed class AppModel : INotifyPropertyChanged
         ProcessStage.Delivering => "Step 4 of 4",
         ProcessStage.Complete => "Done",
         _ => ""
-        };
+    };
 
     public string RunMessage => _failure is not null ? ClientErrors.SafeMessage(_failure) : _result?.DeliveredLine ?? _event.Message;
     public string StatusMessage => _event.Message;

@@ -15,7 +15,8 @@ public sealed class DpapiSecretStore(string folder) : ISecretStore
     /// <summary>Null for an account with no file; a file that will not unprotect is Keychain.</summary>
     public byte[]? Read(string account)
     {
-        try { return File.Exists(PathOf(account)) ? ProtectedData.Unprotect(File.ReadAllBytes(PathOf(account)), null, DataProtectionScope.CurrentUser) : null; }
+        var path = PathOf(account);
+        try { return File.Exists(path) ? ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser) : null; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException) { throw ClientErrors.Raise(ClientError.Keychain, error); }
     }
 
