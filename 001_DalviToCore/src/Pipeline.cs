@@ -145,7 +145,9 @@ public sealed class Pipeline(BackendApi api, IFileTransferring transfers, Encryp
                 .ConfigureAwait(false);
             timings = timings with { Delivering = Lap() };
 
-            var result = new RunResult(saved, timings, BuildOutcome.DeliveredLine(status.Outcome));
+            var result = new RunResult(saved, timings, purpose == BackendConfiguration.DatabasePurpose
+                ? BuildOutcome.DeliveredLine(status.Outcome)
+                : "Playbook delivered.");
             stage = ProcessStage.Complete;
             Report(status.Outcome?.Partial == true ? ProcessEventKind.CompletedPartial : ProcessEventKind.Completed,
                 result.DeliveredLine);

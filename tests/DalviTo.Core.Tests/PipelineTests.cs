@@ -46,6 +46,7 @@ public sealed class PipelineTests
 
         Assert.Null(error);
         Assert.Equal(Path.Combine(h.Folder, "out", "result (2).pdf"), result!.SavedPath);
+        Assert.Equal("Playbook delivered.", result.DeliveredLine);
         using (var pdf = PdfDocument.Open(result.SavedPath))
             Assert.Contains("Playbook (initial_review)one.pdf", pdf.GetPage(1).Text);
         Assert.Equal([ProcessStage.Preparing, ProcessStage.Uploading, ProcessStage.Processing, ProcessStage.Delivering, ProcessStage.Complete], Stages(events));
