@@ -48,6 +48,7 @@ public sealed class Pipeline(BackendApi api, IFileTransferring transfers, Encryp
         var started = DateTimeOffset.UtcNow;
         ulong sequence = 0;
         var stage = ProcessStage.Preparing;
+        var building = purpose == BackendConfiguration.DatabasePurpose;
         var telemetry = new ProcessTelemetry(0, files.Count, null, null, null, null);
         void Report(ProcessEventKind kind, string message) =>
             report(new ProcessEvent(++sequence, kind, stage, message, started, telemetry));
@@ -106,9 +107,9 @@ public sealed class Pipeline(BackendApi api, IFileTransferring transfers, Encryp
             if (sealedId is null) throw ClientErrors.Raise(ClientError.MissingSeal);
             timings = timings with { Uploading = Lap(), UploadedBytes = bytes };
 
-            stage = purpose == BackendConfiguration.DatabasePurpose ? ProcessStage.Building : ProcessStage.Processing;
+            stage = building ? ProcessStage.Building : ProcessStage.Processing;
             await api.StartJobAsync(session, sealedId, cancellation).ConfigureAwait(false);
-            Report(ProcessEventKind.StageChanged, stage == ProcessStage.Building ? "Building the database." : "Reviewing the documents.");
+            Report(ProcessEventKind.StageChanged, building ? "Building the database." : "Reviewing the documents.");
             JobStatus status;
             while (true)
             {
@@ -145,9 +146,8 @@ public sealed class Pipeline(BackendApi api, IFileTransferring transfers, Encryp
                 .ConfigureAwait(false);
             timings = timings with { Delivering = Lap() };
 
-            var result = new RunResult(saved, timings, purpose == BackendConfiguration.DatabasePurpose
-                ? BuildOutcome.DeliveredLine(status.Outcome)
-                : "Playbook delivered.");
+            var result = new RunResult(saved, timings,
+                building ? BuildOutcome.DeliveredLine(status.Outcome) : "Playbook delivered.");
             stage = ProcessStage.Complete;
             Report(status.Outcome?.Partial == true ? ProcessEventKind.CompletedPartial : ProcessEventKind.Completed,
                 result.DeliveredLine);
