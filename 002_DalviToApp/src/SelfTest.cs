@@ -34,7 +34,7 @@ public static class SelfTest
         {
             if (Core.BackendConfiguration.Region != "us-west-2") throw new Exception("region");
             if (Core.BackendConfiguration.HostedUI.Host != "auth.dalvito.com") throw new Exception("hosted ui");
-            if (!Core.ApiConfig.Sessions.AbsoluteUri.EndsWith("/v1/v1/sessions"))
+            if (Core.ApiConfig.Sessions.AbsolutePath != "/v1/sessions")
                 throw new Exception(Core.ApiConfig.Sessions.AbsoluteUri);
         });
         Check("pkce-rfc7636", () =>
