@@ -179,8 +179,9 @@ public sealed class BackendApi(IAccessTokenProvider auth, IHttpTransport transpo
     public async Task EntitlementsAsync(CancellationToken cancellation = default)
     {
         // Cleared first, so a call that throws before the response is checked leaves no stale
-        // membership behind.
+        // membership or processing flag behind.
         Membership = null;
+        _serverProcessingAvailable = false;
         Entitlement response = await CallAsync<Entitlement>(Endpoint.Entitlements, "GET", null, cancellation: cancellation)
             .ConfigureAwait(false);
         // A response for any purpose other than "playbook" is rejected, and Membership stays null.

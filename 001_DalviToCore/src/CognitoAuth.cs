@@ -166,14 +166,18 @@ public sealed class CognitoAuth : IAccessTokenProvider
         }
         finally
         {
-            // The starting caller clears the shared fields only if they still hold this refresh.
-            // Callers who joined at the top never clear them.
-            if (object.ReferenceEquals(_refresh, refresh))
+            // The starting caller clears the shared fields when the refresh itself settles, not
+            // when its own wait is cancelled, and only if they still hold this refresh. Callers
+            // who joined at the top never clear them.
+            _ = refresh.ContinueWith(_ =>
             {
-                _refresh = null;
-                _refreshCancellation = null;
-                refreshCancellation.Dispose();
-            }
+                if (object.ReferenceEquals(_refresh, refresh))
+                {
+                    _refresh = null;
+                    _refreshCancellation = null;
+                    refreshCancellation.Dispose();
+                }
+            }, TaskContinuationOptions.ExecuteSynchronously);
         }
     }
 
