@@ -73,18 +73,17 @@ public static class SelfTest
                 new DpapiSecretStore(Path.Combine(scratch, "secure2")));
             vault.LaunchCleanup();
             // Spans more than one MB, so more than one chunk is appended.
-            var pdf = System.Security.Cryptography.RandomNumberGenerator.GetBytes((1 << 20) + 999);
+            var pdf = System.Security.Cryptography.RandomNumberGenerator.GetBytes(Core.EncryptedTemporaryFiles.MaxChunk + 999);
             var token = vault.Create();
-            // (1 << 20) + 999 bytes split into 1 MiB chunks gives two appends: 1,048,576 bytes,
+            // MaxChunk + 999 bytes split into MaxChunk pieces gives two appends: 1,048,576 bytes,
             // then 999.
-            foreach (var chunk in pdf.Chunk(1 << 20)) vault.Append(chunk, token);
+            foreach (var chunk in pdf.Chunk(Core.EncryptedTemporaryFiles.MaxChunk)) vault.Append(chunk, token);
             var destination = Path.Combine(scratch, "out.pdf");
             // SaveAsync receives the expected SHA-256 hex digest and the byte length of the whole
             // payload, and the output file is then compared byte for byte.
-            var task = vault.SaveAsync(token, destination,
+            vault.SaveAsync(token, destination,
                 Core.FileDigest.Hex(System.Security.Cryptography.SHA256.HashData(pdf)), pdf.Length,
-                CancellationToken.None);
-            task.GetAwaiter().GetResult();
+                CancellationToken.None).GetAwaiter().GetResult();
             if (!File.ReadAllBytes(destination).SequenceEqual(pdf)) throw new Exception("mismatch");
             // If an earlier step throws, Cleanup is skipped, and removing the scratch folder is
             // the only cleanup left.

@@ -116,10 +116,10 @@ public sealed class S3Transfers(
         if (headers.FirstOrDefault(header => header.Key.Equals("x-amz-checksum-sha256", StringComparison.OrdinalIgnoreCase)).Value != checksum)
             throw ClientErrors.Raise(ClientError.Integrity);
         var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.Read,
-            bufferSize: 1_048_576, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            bufferSize: FileDigest.ChunkSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
         try
         {
-            using var content = new StreamContent(stream, 1_048_576) { Headers = { ContentLength = stream.Length } };
+            using var content = new StreamContent(stream, FileDigest.ChunkSize) { Headers = { ContentLength = stream.Length } };
             using var request = Request(url, HttpMethod.Put.Method, headers, content);
             using var response = await SendAsync(request, cancellation).ConfigureAwait(false);
             cancellation.ThrowIfCancellationRequested();
@@ -145,7 +145,7 @@ public sealed class S3Transfers(
         if (offset < 0 || part.ByteCount <= 0 || part.ByteCount > Array.MaxLength || offset > file.ByteCount - part.ByteCount)
             throw ClientErrors.Raise(ClientError.InvalidResponse);
         var bytes = new byte[part.ByteCount];
-        var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1_048_576, FileOptions.Asynchronous);
+        var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileDigest.ChunkSize, FileOptions.Asynchronous);
         try
         {
             stream.Seek(offset, SeekOrigin.Begin);
@@ -159,7 +159,7 @@ public sealed class S3Transfers(
         cancellation.ThrowIfCancellationRequested();
         var status = (int)response.StatusCode;
         if (status is < 200 or >= 300)
-            throw ClientErrors.Raise(Refusal((int)response.StatusCode));
+            throw ClientErrors.Raise(Refusal(status));
         // Exactly one non-empty ETag is required, read unvalidated so it is returned as sent.
         if (!response.Headers.NonValidated.TryGetValues("ETag", out var values) || values.Count != 1 || string.IsNullOrEmpty(values.ToString()))
             throw ClientErrors.Raise(ClientError.InvalidResponse);
@@ -184,7 +184,7 @@ public sealed class S3Transfers(
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // Data is hashed and stored only in full 1 MiB chunks plus one tail. A declared 3 MiB + 1
         // byte gives three flushes and a 1-byte tail.
-        var chunk = new byte[1_048_576];
+        var chunk = new byte[EncryptedTemporaryFiles.MaxChunk];
         var filled = 0;
         long count = 0;
         while (true)
