@@ -420,11 +420,11 @@ public partial class MainWindow : Window
     {
         // With the sheet closed every key passes through untouched.
         if (!_model.ShowsAccount) return;
-        bool app = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-        // The pattern is grouped as app && (Key is Enter or O or S), so Ctrl+Enter, Ctrl+O and
+        bool control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        // The pattern is grouped as control && (Key is Enter or O or S), so Ctrl+Enter, Ctrl+O and
         // Ctrl+S are swallowed while the sheet is open; the same keys without Ctrl still reach the
         // sheet.
-        if (app && e.Key is Key.Enter or Key.O or Key.S)
+        if (control && e.Key is Key.Enter or Key.O or Key.S)
         {
             e.Handled = true;
             return;

@@ -5,8 +5,6 @@
  * pipeline progress and may carry a BuildOutcome, whose PartialSummary and DeliveredLine compose
  * the closing delivery message.
  */
-using DalviTo.Core;
-
 namespace DalviTo.Core;
 
 // ── Request / response contracts ────────────────────────────────

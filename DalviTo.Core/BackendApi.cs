@@ -256,7 +256,7 @@ public sealed class BackendApi(IAccessTokenProvider auth, IHttpTransport transpo
         // Server must be 1 to 3. A purpose other than the instance's own is allowed only as
         // "evidencer_build", and only with the Playbook review type.
         if (bytes <= 0 || count <= 0 || server is < 1 or > 3 ||
-            (purpose != _sessionPurpose && purpose != "evidencer_build") ||
+            (purpose != _sessionPurpose && purpose != BackendConfiguration.DatabasePurpose) ||
             (purpose != _sessionPurpose && reviewType != PlaybookReviewType.Playbook))
         {
             throw ClientErrors.Raise(ClientError.InvalidRequest);
@@ -340,11 +340,11 @@ public sealed class BackendApi(IAccessTokenProvider auth, IHttpTransport transpo
 
     sealed record StartBody(string SealedInputSetId);
     /// <summary>
-    /// sealed_ is sent as SealedInputSetId to start the job for the session.
+    /// sealedInputSetId is sent as SealedInputSetId to start the job for the session.
     /// </summary>
-    public Task<JobResponse> StartJobAsync(string session, string sealed_,
+    public Task<JobResponse> StartJobAsync(string session, string sealedInputSetId,
         CancellationToken cancellation = default) =>
-        CallAsync<JobResponse>(Endpoint.Start(session), "POST", new StartBody(sealed_), cancellation: cancellation);
+        CallAsync<JobResponse>(Endpoint.Start(session), "POST", new StartBody(sealedInputSetId), cancellation: cancellation);
     public Task<JobStatus> StatusAsync(string session, CancellationToken cancellation = default) =>
         CallAsync<JobStatus>(Endpoint.Status(session), "GET", null, cancellation: cancellation);
     sealed record DeleteConfirmation(bool Canceled, bool CleanupConfirmed);

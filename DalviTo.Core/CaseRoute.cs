@@ -108,9 +108,9 @@ public abstract partial record CaseRoute
             reasons.Any(reason => reason is Reason.TooManyPages);
 
         // At most one TooManyPages reason comes from Decide, but every one present is written out.
-        foreach (var too in database.Reasons.OfType<Reason.TooManyPages>())
+        foreach (var tooMany in database.Reasons.OfType<Reason.TooManyPages>())
         {
-            detail.Add($"The documents come to {Number(too.Pages)} pages. One review reads up to {Number(MaxReviewPages)}.");
+            detail.Add($"The documents come to {Number(tooMany.Pages)} pages. One review reads up to {Number(MaxReviewPages)}.");
             detail.Add("");
         }
 
